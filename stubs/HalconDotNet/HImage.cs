@@ -55,7 +55,7 @@ namespace HalconDotNet
             HMisc.CaltabPoints(calPlateDescr, out x, out y, out z);
             double[] px = x.Ds, py = y.Ds, cam = startCamParam.Ds;
             List<PointF> marks = Threshold(0, startThresh - 1, HRegion.Bounds(calPlateRegion.Regions[0])).Connection().Regions
-                .Where(region => HRegion.Bounds(region).Width <= maxDiamMarks && HRegion.Bounds(region).Height <= maxDiamMarks)
+                .Where(region => { Rectangle bounds = HRegion.Bounds(region); return bounds.Width <= maxDiamMarks && bounds.Height <= maxDiamMarks; })
                 .Select(HRegion.Center).ToList();
             if (marks.Count != px.Length)
                 throw new Exception(marks.Count + " von " + px.Length + " Marken gefunden");
