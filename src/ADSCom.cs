@@ -63,7 +63,7 @@ namespace AuTor_1
 		
 		public bool WritePointToADS(PointF DataToWrite)
 		{
-            bool successful = false; ;
+            bool successful = false;
 			AdsStream TempStream = new AdsStream(8);
             BinaryWriter TempBinaryWriter = new BinaryWriter(TempStream);
 			
@@ -86,9 +86,7 @@ namespace AuTor_1
 		{
 			AdsStream TempStream = new AdsStream(8);
             BinaryWriter TempBinaryWriter = new BinaryWriter(TempStream);
-			PointF DataToWrite = new PointF();
-			
-			DataToWrite = (PointF)ObjectToWrite;
+			PointF DataToWrite = (PointF)ObjectToWrite;
 			
 			try
 			{
@@ -174,7 +172,7 @@ namespace AuTor_1
 			try
 			{
 				TempStream.Position = 0;
-				TempBinaryWriter.Write(Convert.ToDouble(DataToWrite));
+				TempBinaryWriter.Write(DataToWrite);
 				tcClient.Write(VarName,TempStream);
 				successful = true;
 			}
