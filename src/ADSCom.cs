@@ -121,7 +121,7 @@ namespace AuTor_1
 			return successful;
 		}
 		
-		public bool WriteIntegerToADS(int DataToWrite, int VarName)
+		public bool WriteIntegerToADS(int DataToWrite, int VarHandle)
 		{
             bool successful = false; 
 			AdsStream TempStream = new AdsStream(4);
@@ -131,7 +131,7 @@ namespace AuTor_1
 			{
 				TempStream.Position = 0;
 				TempBinaryWriter.Write(DataToWrite);
-				tcClient.Write(VarName,TempStream);
+				tcClient.Write(VarHandle,TempStream);
                 successful = true;
             }
 			catch(Exception exc)
@@ -142,7 +142,7 @@ namespace AuTor_1
 			return successful;
 		}
 
-		public bool WriteBoolToADS(Boolean DataToWrite, int VarName)
+		public bool WriteBoolToADS(Boolean DataToWrite, int VarHandle)
 		{
 			bool successful = false; 
 			AdsStream TempStream = new AdsStream(1);
@@ -152,7 +152,7 @@ namespace AuTor_1
             {
                 TempStream.Position = 0;
                 TempBinaryWriter.Write(DataToWrite);
-                tcClient.Write(VarName, TempStream);
+                tcClient.Write(VarHandle, TempStream);
                 successful = true;
             }
             catch (Exception exc)
@@ -163,7 +163,7 @@ namespace AuTor_1
 			return successful;
 		}
 
-		public bool WriteDoubleToADS(Double DataToWrite, int VarName)
+		public bool WriteDoubleToADS(Double DataToWrite, int VarHandle)
 		{
 			bool successful = false; 
 			AdsStream TempStream = new AdsStream(8);
@@ -173,7 +173,7 @@ namespace AuTor_1
 			{
 				TempStream.Position = 0;
 				TempBinaryWriter.Write(DataToWrite);
-				tcClient.Write(VarName,TempStream);
+				tcClient.Write(VarHandle,TempStream);
 				successful = true;
 			}
 			catch(Exception exc)
@@ -184,7 +184,7 @@ namespace AuTor_1
 			return successful;
 		}
 		
-		public bool ReadBoolFromADS(int VarName)
+		public bool ReadBoolFromADS(int VarHandle)
 		{
 			bool DataRead = false;
 			AdsStream TempStream = new AdsStream(1);
@@ -192,7 +192,7 @@ namespace AuTor_1
 			
 			try
 			{
-				tcClient.Read(VarName,TempStream);
+				tcClient.Read(VarHandle,TempStream);
 				DataRead = TempBinaryReader.ReadBoolean();
 			}
 			catch(Exception exc)
@@ -203,7 +203,7 @@ namespace AuTor_1
 			return DataRead;
 		}
 		
-		public double ReadDoubleFromADS(int VarName)
+		public double ReadDoubleFromADS(int VarHandle)
 		{
 			double DataRead = 0;
 			AdsStream TempStream = new AdsStream(8);
@@ -211,7 +211,7 @@ namespace AuTor_1
 			
 			try
 			{
-				tcClient.Read(VarName,TempStream);
+				tcClient.Read(VarHandle,TempStream);
 				DataRead = TempBinaryReader.ReadDouble();
 			}
 			catch(Exception exc)
@@ -222,7 +222,7 @@ namespace AuTor_1
 			return DataRead;
 		}
 		
-		public int ReadIntegerFromADS(int VarName)
+		public int ReadIntegerFromADS(int VarHandle)
 		{
 			int DataRead = 0;
 			AdsStream TempStream = new AdsStream(4);
@@ -230,7 +230,7 @@ namespace AuTor_1
 			
 			try
 			{
-				tcClient.Read(VarName,TempStream);
+				tcClient.Read(VarHandle,TempStream);
 				DataRead = TempBinaryReader.ReadInt32();
 			}
 			catch(Exception exc)

@@ -61,17 +61,17 @@ namespace AuTor_1
             }));
             AddRow(VarBox, TypeBox, ValueBox, JobButton("Schreiben", () =>
             {
-                int VarName = SelectedHandle();
-                bool successful = TypeBox.SelectedIndex == 0 ? MyADSCom.WriteIntegerToADS(int.Parse(ValueBox.Text), VarName)
-                    : TypeBox.SelectedIndex == 1 ? MyADSCom.WriteBoolToADS(bool.Parse(ValueBox.Text), VarName)
-                    : MyADSCom.WriteDoubleToADS(double.Parse(ValueBox.Text), VarName);
+                int VarHandle = SelectedHandle();
+                bool successful = TypeBox.SelectedIndex == 0 ? MyADSCom.WriteIntegerToADS(int.Parse(ValueBox.Text), VarHandle)
+                    : TypeBox.SelectedIndex == 1 ? MyADSCom.WriteBoolToADS(bool.Parse(ValueBox.Text), VarHandle)
+                    : MyADSCom.WriteDoubleToADS(double.Parse(ValueBox.Text), VarHandle);
                 if (successful) StatusLabel.Text = VarBox.Text + " geschrieben";
             }), JobButton("Lesen", () =>
             {
-                int VarName = SelectedHandle();
-                ValueBox.Text = TypeBox.SelectedIndex == 0 ? MyADSCom.ReadIntegerFromADS(VarName).ToString()
-                    : TypeBox.SelectedIndex == 1 ? MyADSCom.ReadBoolFromADS(VarName).ToString()
-                    : MyADSCom.ReadDoubleFromADS(VarName).ToString();
+                int VarHandle = SelectedHandle();
+                ValueBox.Text = TypeBox.SelectedIndex == 0 ? MyADSCom.ReadIntegerFromADS(VarHandle).ToString()
+                    : TypeBox.SelectedIndex == 1 ? MyADSCom.ReadBoolFromADS(VarHandle).ToString()
+                    : MyADSCom.ReadDoubleFromADS(VarHandle).ToString();
             }));
 
             Load += (sender, e) => StatusLabel.Text = MyADSCom.BuildConnection() ? "SPS verbunden" : "SPS nicht verbunden";
