@@ -81,7 +81,7 @@ namespace AuTor_1
                     MyHomMat3D = MyHomMat3D.HomMat3dRotateLocal(Math.PI, "x");
                     MyHomMat3D = MyHomMat3D.HomMat3dTranslateLocal(-0.283, -0.302, 0);
                     NFinalPose[CalImageArr.Length - 1] = MyHomMat3D.HomMat3dToPose();
-                    HomMatTuple = (HTuple)MyHomMat3D; //Konvertiert von HHomMat3d auf HTuple (jeweils Varianten für double und float 
+                    HomMatTuple = MyHomMat3D; //Konvertiert von HHomMat3d auf HTuple (jeweils Varianten für double und float 
                 }
                 else
                     Continue = false;
@@ -112,8 +112,7 @@ namespace AuTor_1
                 HTuple features = HTuple.TupleGenConst(2, "string");
                 HTuple min = HTuple.TupleGenConst(2, "double");
                 HTuple max = HTuple.TupleGenConst(2, "double");
-                HTuple CoordRows = HTuple.TupleGenConst(8, "double");
-                HTuple CoordCols = HTuple.TupleGenConst(8, "double");
+                HTuple CoordRows, CoordCols;
                 features[0] = "circularity";
                 min[0] = 0.8;
                 max[0] = 1;
